@@ -24,16 +24,16 @@ internal class Patcher
             long indexAt = ReadU64(xp3);
             if (indexAt != expectIndexAt || (indexAt + (xp3.Length - indexAt)) != xp3.Length) { Console.WriteLine("INDEX"); return; }
             xp3.Position = indexAt;
-            byte[] ft = ReadExact(xp3, (int)(xp3.Length - indexAt));
-            if (ft[0] != 1) { Console.WriteLine("FLAG"); return; }
+            byte[] packed = ReadExact(xp3, (int)(xp3.Length - indexAt));
+            if (packed[0] != 1) { Console.WriteLine("FLAG"); return; }
             // Index layout is a flag byte, the compressed length, the uncompressed length, then
             // zlib data from byte 17.
-            long clen = BitConverter.ToInt64(ft, 1);
-            long ulen = BitConverter.ToInt64(ft, 9);
-            byte[] blob = Zlib(ft, 17, (int)clen);
-            if (blob.Length != ulen) { Console.WriteLine("INFLATE"); return; }
+            long clen = BitConverter.ToInt64(packed, 1);
+            long ulen = BitConverter.ToInt64(packed, 9);
+            byte[] index = ZlibDecompress(packed, 17, (int)clen);
+            if (index.Length != ulen) { Console.WriteLine("INFLATE"); return; }
 
-            var recs = Parse(blob);
+            var recs = Parse(index);
             long cur = xp3.Length;
             var add = new List<byte[]>();
             for (int k = 0; k < count; k++) {
@@ -46,34 +46,34 @@ internal class Patcher
                 long arc = long.Parse(f[2]);
                 uint adler = uint.Parse(f[3]);
                 uint pflags = uint.Parse(f[4]);
-                byte[] blob2 = File.ReadAllBytes(Path.Combine(dir, "patch", "blobs", f[5]));
-                if (blob2.Length != arc) { Console.WriteLine("BLOB"); return; }
+                byte[] blob = File.ReadAllBytes(Path.Combine(dir, "patch", "blobs", f[5]));
+                if (blob.Length != arc) { Console.WriteLine("BLOB"); return; }
                 Rec r;
                 if (!recs.TryGetValue(name, out r)) { Console.WriteLine("NAME"); return; }
                 // Rejects an entry whose flags differ from the manifest or whose stored checksum
                 // already equals the new one.
                 if (r.SegFlag != pflags || r.Adler == adler) { Console.WriteLine("SHAPE"); return; }
-                PutU64(blob, r.InfoOrg, (ulong)plain);
-                PutU64(blob, r.InfoArc, (ulong)arc);
+                PutU64(index, r.InfoOrg, (ulong)plain);
+                PutU64(index, r.InfoArc, (ulong)arc);
                 // cur is where this blob will begin once all blobs are appended in manifest order.
-                PutU64(blob, r.SegStart, (ulong)cur);
-                PutU64(blob, r.SegOrg, (ulong)plain);
-                PutU64(blob, r.SegArc, (ulong)arc);
-                PutU32(blob, r.AdlerAt, adler);
-                add.Add(blob2);
-                cur += blob2.Length;
+                PutU64(index, r.SegStart, (ulong)cur);
+                PutU64(index, r.SegOrg, (ulong)plain);
+                PutU64(index, r.SegArc, (ulong)arc);
+                PutU32(index, r.AdlerAt, adler);
+                add.Add(blob);
+                cur += blob.Length;
             }
             // New data goes after the old index, which is left in place, so the pointer at offset
             // 32 is changed last and only after the new index is flushed.
             xp3.Position = xp3.Length;
             for (int k = 0; k < add.Count; k++) xp3.Write(add[k], 0, add[k].Length);
             long newIndexAt = xp3.Position;
-            byte[] comp = ZlibCompress(blob);
-            byte[] nf = new byte[17 + comp.Length];
-            nf[0] = 1; Buffer.BlockCopy(BitConverter.GetBytes((ulong)comp.Length), 0, nf, 1, 8);
-            Buffer.BlockCopy(BitConverter.GetBytes((ulong)blob.Length), 0, nf, 9, 8);
-            Buffer.BlockCopy(comp, 0, nf, 17, comp.Length);
-            xp3.Write(nf, 0, nf.Length); xp3.Flush();
+            byte[] comp = ZlibCompress(index);
+            byte[] newPacked = new byte[17 + comp.Length];
+            newPacked[0] = 1; Buffer.BlockCopy(BitConverter.GetBytes((ulong)comp.Length), 0, newPacked, 1, 8);
+            Buffer.BlockCopy(BitConverter.GetBytes((ulong)index.Length), 0, newPacked, 9, 8);
+            Buffer.BlockCopy(comp, 0, newPacked, 17, comp.Length);
+            xp3.Write(newPacked, 0, newPacked.Length); xp3.Flush();
             xp3.Position = 32; byte[] ia = BitConverter.GetBytes((ulong)newIndexAt); xp3.Write(ia, 0, 8); xp3.Flush();
         }
         Console.WriteLine("OK " + count);
@@ -88,18 +88,18 @@ internal class Patcher
         while (p + 12 <= blob.Length) {
             // Each chunk has a 4-byte tag, an 8-byte body length, and a body starting 12 bytes in.
             if (blob[p] != (byte)'F' || blob[p + 1] != (byte)'i') throw new InvalidDataException("tag");
-            long holder = BitConverter.ToInt64(blob, p + 4);
-            int hb = p + 12;
+            long flen = BitConverter.ToInt64(blob, p + 4);
+            int fb = p + 12;
             int q = 0;
             Rec r = new Rec();
             string name = null;
-            while (q + 12 <= holder) {
-                int e = hb + q;
+            while (q + 12 <= flen) {
+                int e = fb + q;
                 long elen = BitConverter.ToInt64(blob, e + 4);
                 int eb = e + 12;
                 if (blob[e] == (byte)'i' && blob[e + 1] == (byte)'n') {
-                    int n2 = BitConverter.ToUInt16(blob, eb + 20);
-                    name = Encoding.Unicode.GetString(blob, eb + 22, n2 * 2);
+                    int nlen = BitConverter.ToUInt16(blob, eb + 20);
+                    name = Encoding.Unicode.GetString(blob, eb + 22, nlen * 2);
                     r.InfoOrg = eb + 4; r.InfoArc = eb + 12;
                 } else if (blob[e] == (byte)'s' && blob[e + 1] == (byte)'e') {
                     r.SegFlag = BitConverter.ToUInt32(blob, eb);
@@ -111,12 +111,12 @@ internal class Patcher
             }
             // Entries without a name are skipped, and a repeated name keeps the last record.
             if (name != null) map[name] = r;
-            p = hb + (int)holder;
+            p = fb + (int)flen;
         }
         return map;
     }
 
-    private static byte[] Zlib(byte[] src, int offset, int length)
+    private static byte[] ZlibDecompress(byte[] src, int offset, int length)
     {
         // Skips the 2-byte zlib header and drops it plus the 4-byte Adler-32 trailer, because
         // DeflateStream reads only raw deflate data.
