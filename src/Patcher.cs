@@ -37,10 +37,9 @@ internal class Patcher
             long cur = xp3.Length;
             var add = new List<byte[]>();
             for (int k = 0; k < count; k++) {
-                string line = ml[3 + k];
                 // Fields are name, plain size, archived size, Adler-32, segment flags, and blob
                 // file name.
-                string[] f = line.Split('\t');
+                string[] f = ml[3 + k].Split('\t');
                 string name = f[0];
                 long plain = long.Parse(f[1]);
                 long arc = long.Parse(f[2]);
@@ -74,7 +73,7 @@ internal class Patcher
             Buffer.BlockCopy(BitConverter.GetBytes((ulong)index.Length), 0, newPacked, 9, 8);
             Buffer.BlockCopy(comp, 0, newPacked, 17, comp.Length);
             xp3.Write(newPacked, 0, newPacked.Length); xp3.Flush();
-            xp3.Position = 32; byte[] ia = BitConverter.GetBytes((ulong)newIndexAt); xp3.Write(ia, 0, 8); xp3.Flush();
+            xp3.Position = 32; xp3.Write(BitConverter.GetBytes((ulong)newIndexAt), 0, 8); xp3.Flush();
         }
         Console.WriteLine("OK " + count);
     }
@@ -87,7 +86,7 @@ internal class Patcher
         int p = 0;
         while (p + 12 <= blob.Length) {
             // Each chunk has a 4-byte tag, an 8-byte body length, and a body starting 12 bytes in.
-            if (blob[p] != (byte)'F' || blob[p + 1] != (byte)'i') throw new InvalidDataException("tag");
+            if (blob[p] != 'F' || blob[p + 1] != 'i') throw new InvalidDataException("tag");
             long flen = BitConverter.ToInt64(blob, p + 4);
             int fb = p + 12;
             int q = 0;
@@ -97,14 +96,14 @@ internal class Patcher
                 int e = fb + q;
                 long elen = BitConverter.ToInt64(blob, e + 4);
                 int eb = e + 12;
-                if (blob[e] == (byte)'i' && blob[e + 1] == (byte)'n') {
+                if (blob[e] == 'i' && blob[e + 1] == 'n') {
                     int nlen = BitConverter.ToUInt16(blob, eb + 20);
                     name = Encoding.Unicode.GetString(blob, eb + 22, nlen * 2);
                     r.InfoOrg = eb + 4; r.InfoArc = eb + 12;
-                } else if (blob[e] == (byte)'s' && blob[e + 1] == (byte)'e') {
+                } else if (blob[e] == 's' && blob[e + 1] == 'e') {
                     r.SegFlag = BitConverter.ToUInt32(blob, eb);
                     r.SegStart = eb + 4; r.SegOrg = eb + 12; r.SegArc = eb + 20;
-                } else if (blob[e] == (byte)'a' && blob[e + 1] == (byte)'d') {
+                } else if (blob[e] == 'a' && blob[e + 1] == 'd') {
                     r.Adler = BitConverter.ToUInt32(blob, eb); r.AdlerAt = eb;
                 }
                 q += 12 + (int)elen;
@@ -155,7 +154,7 @@ internal class Patcher
         return unchecked((b << 16) | a);
     }
 
-    private static long ReadU64(Stream s) { byte[] b = ReadExact(s, 8); return BitConverter.ToInt64(b, 0); }
+    private static long ReadU64(Stream s) { return BitConverter.ToInt64(ReadExact(s, 8), 0); }
 
     private static byte[] ReadExact(Stream s, int n)
     {
