@@ -22,7 +22,7 @@ internal class Patcher
             if (xp3.Length != expectSize) { Console.WriteLine("SIZE"); return; }
             xp3.Position = 32;
             long indexAt = ReadU64(xp3);
-            if (indexAt != expectIndexAt || (indexAt + (xp3.Length - indexAt)) != xp3.Length) { Console.WriteLine("INDEX"); return; }
+            if (indexAt != expectIndexAt) { Console.WriteLine("INDEX"); return; }
             xp3.Position = indexAt;
             byte[] packed = ReadExact(xp3, (int)(xp3.Length - indexAt));
             if (packed[0] != 1) { Console.WriteLine("FLAG"); return; }
